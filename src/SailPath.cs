@@ -32,6 +32,7 @@ static readonly string ProgramRoot=Environment.GetFolderPath(Environment.Special
 static readonly string Wg=Path.Combine(ProgramRoot,"WireGuard","wireguard.exe");
 static readonly string DirectoryName=Path.Combine(ProgramRoot,"SailPath Client");
 static readonly string Config=Path.Combine(DirectoryName,"SailPath.conf");
+static readonly string Portal=Environment.GetEnvironmentVariable("SAILPATH_PORTAL")??"https://portal.example";
 
 SailPath(){
 Text="帆径 SailPath";Font=new System.Drawing.Font("Microsoft YaHei UI",10);ClientSize=new System.Drawing.Size(426,390);
@@ -43,7 +44,7 @@ p.Controls.Add(new Label{Text="美国 · 洛杉矶",AutoSize=true});
 p.Controls.Add(new Label{Text="设备码",AutoSize=true,Margin=new Padding(3,14,3,3)});p.Controls.Add(code);
 p.Controls.Add(new Label{Text="连接模式",AutoSize=true});mode.Items.AddRange(new object[] { "规则模式（中国大陆 IPv4 地址直连）","全局模式" });mode.SelectedIndex=0;p.Controls.Add(mode);
 var ap=new FlowLayoutPanel{AutoSize=true};ap.Controls.Add(start);ap.Controls.Add(stop);p.Controls.Add(ap);p.Controls.Add(status);
-var aq=new LinkLabel{Text="打开会员中心",AutoSize=true};aq.LinkClicked+=(s,e)=>Process.Start("https://portal.example/#member");
+var aq=new LinkLabel{Text="打开会员中心",AutoSize=true};aq.LinkClicked+=(s,e)=>Process.Start(Portal+"/#member");
 p.Controls.Add(aq);
 start.Click+=async(s,e)=>await Change(true);
 stop.Click+=async(s,e)=>await Change(false);
@@ -82,7 +83,7 @@ if(on){
 ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
 string json;
 // Redirects are not followed, so any 3xx reply counts as failure.
-using(var h=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false})){h.Timeout=TimeSpan.FromSeconds(15);h.DefaultRequestHeaders.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",d);var resp=await h.GetAsync("https://portal.example/api/profile");if(!resp.IsSuccessStatusCode)throw new Exception("无法取得配置，请检查设备码、套餐与域名连接。");json=await resp.Content.ReadAsStringAsync();}
+using(var h=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false})){h.Timeout=TimeSpan.FromSeconds(15);h.DefaultRequestHeaders.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",d);var resp=await h.GetAsync(Portal+"/api/profile");if(!resp.IsSuccessStatusCode)throw new Exception("无法取得配置，请检查设备码、套餐与域名连接。");json=await resp.Content.ReadAsStringAsync();}
 string cfg=Settings(new JavaScriptSerializer().Deserialize<Dictionary<string,string>>(json),r);
 // The config is written only after the directory is locked down. If the service install fails and
 // no tunnel is running, the config is removed and the original error is rethrown.
