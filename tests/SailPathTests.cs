@@ -19,7 +19,7 @@ static readonly Type App=Type.GetType("SailPath, SailPath");
 
 static string StartPortal(){var l=new TcpListener(IPAddress.Loopback,0);l.Start();int port=((IPEndPoint)l.LocalEndpoint).Port;l.Stop();
 var p=Process.Start(new ProcessStartInfo("python3","portal.py "+port){WorkingDirectory=Stubs,UseShellExecute=false,RedirectStandardOutput=true});
-AppDomain.CurrentDomain.ProcessExit+=(s,e)=>p.Kill();var url=p.StandardOutput.ReadLine().TrimEnd('/');Environment.SetEnvironmentVariable("SAILPATH_PORTAL",url);return url;}
+AppDomain.CurrentDomain.DomainUnload+=(s,e)=>p.Kill();var url=p.StandardOutput.ReadLine().TrimEnd('/');Environment.SetEnvironmentVariable("SAILPATH_PORTAL",url);return url;}
 static Dictionary<string,string> Profile(string field=null,string value=null){var o=new Dictionary<string,string>{{"private",Convert.ToBase64String(new byte[32])},{"public",Convert.ToBase64String(new byte[32])},{"address","10.89.0.7"},{"endpoint","203.0.113.10:51820"}};if(field!=null)o[field]=value;return o;}
 static string Settings(Dictionary<string,string> o,bool global){try{return (string)App.GetMethod("Settings",Any).Invoke(null,new object[]{o,global});}catch(TargetInvocationException e){throw e.InnerException;}}
 static string[][] Allowed(string cfg){return cfg.Split('\n').Where(l=>l.StartsWith("AllowedIPs = ")).Select(l=>l.Substring(13).TrimEnd('\r').Split(new[]{", "},0)).ToArray();}
