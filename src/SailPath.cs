@@ -43,9 +43,9 @@ p.Controls.Add(new Label{Text="帆径  SailPath",AutoSize=true,ForeColor=System.
 p.Controls.Add(new Label{Text="美国 · 洛杉矶",AutoSize=true});
 p.Controls.Add(new Label{Text="设备码",AutoSize=true,Margin=new Padding(3,14,3,3)});p.Controls.Add(code);
 p.Controls.Add(new Label{Text="连接模式",AutoSize=true});mode.Items.AddRange(new object[] { "规则模式（中国大陆 IPv4 地址直连）","全局模式" });mode.SelectedIndex=0;p.Controls.Add(mode);
-var ap=new FlowLayoutPanel{AutoSize=true};ap.Controls.Add(start);ap.Controls.Add(stop);p.Controls.Add(ap);p.Controls.Add(status);
-var aq=new LinkLabel{Text="打开会员中心",AutoSize=true};aq.LinkClicked+=(s,e)=>Process.Start(Portal+"/#member");
-p.Controls.Add(aq);
+var buttons=new FlowLayoutPanel{AutoSize=true};buttons.Controls.Add(start);buttons.Controls.Add(stop);p.Controls.Add(buttons);p.Controls.Add(status);
+var member=new LinkLabel{Text="打开会员中心",AutoSize=true};member.LinkClicked+=(s,e)=>Process.Start(Portal+"/#member");
+p.Controls.Add(member);
 start.Click+=async(s,e)=>await Change(true);
 stop.Click+=async(s,e)=>await Change(false);
 Shown+=(s,e)=>RefreshState();
@@ -74,7 +74,7 @@ static void Engine(){if(File.Exists(Wg))return;var path=Path.Combine(AppDomain.C
 /// </summary>
 static void ProtectDirectory(){var security=new DirectorySecurity();security.SetAccessRuleProtection(true,false);foreach(var sid in new[]{WellKnownSidType.LocalSystemSid,WellKnownSidType.BuiltinAdministratorsSid})security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid,null),FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));if(Directory.Exists(DirectoryName)&&((File.GetAttributes(DirectoryName)&FileAttributes.ReparsePoint)!=0))throw new IOException("配置目录异常。");Directory.CreateDirectory(DirectoryName,security);Directory.SetAccessControl(DirectoryName,security);}
 async Task Change(bool on){
-string d=code.Text.Trim(),ag=null;bool r=mode.SelectedIndex==1;
+string d=code.Text.Trim(),error=null;bool global=mode.SelectedIndex==1;
 // The code is checked only when connecting.
 if(on&&!Regex.IsMatch(d,"^[a-zA-Z0-9_-]{43}$")){status.Text="请输入会员中心生成的完整设备码。";return;}
 busy=true;RefreshState();status.Text=on?"正在连接…":"正在断开…";
@@ -84,13 +84,13 @@ ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
 string json;
 // Redirects are not followed, so any 3xx reply counts as failure.
 using(var h=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false})){h.Timeout=TimeSpan.FromSeconds(15);h.DefaultRequestHeaders.Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",d);var resp=await h.GetAsync(Portal+"/api/profile");if(!resp.IsSuccessStatusCode)throw new Exception("无法取得配置，请检查设备码、套餐与域名连接。");json=await resp.Content.ReadAsStringAsync();}
-string cfg=Settings(new JavaScriptSerializer().Deserialize<Dictionary<string,string>>(json),r);
+string cfg=Settings(new JavaScriptSerializer().Deserialize<Dictionary<string,string>>(json),global);
 // The config is written only after the directory is locked down. If the service install fails and
 // no tunnel is running, the config is removed and the original error is rethrown.
 await Task.Run(()=>{Engine();ProtectDirectory();File.WriteAllText(Config,cfg,new UTF8Encoding(false));try{Exec(Wg,"/installtunnelservice \""+Config+"\"");}catch{if(!Running())File.Delete(Config);throw;}});
 }else await Task.Run(()=>{Exec(Wg,"/uninstalltunnelservice SailPath");if(File.Exists(Config))File.Delete(Config);});
-}catch(Exception ex){ag=ex.Message;}
-finally{busy=false;RefreshState();if(ag!=null)status.Text=ag;}
+}catch(Exception ex){error=ex.Message;}
+finally{busy=false;RefreshState();if(error!=null)status.Text=error;}
 }
 /// <summary>
 /// Each key must be 43 base64 characters plus "=", decoding to exactly 32 bytes. A missing field
