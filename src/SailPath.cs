@@ -57,7 +57,7 @@ FormClosing+=(s,e)=>{if(busy)e.Cancel=true;};
 /// counts as running.
 /// </summary>
 static bool Running(){try{using(var s=new ServiceController(Service))return s.Status!=ServiceControllerStatus.Stopped;}catch(InvalidOperationException){return false;}}
-void RefreshState(){bool r=Running();start.Enabled=!busy&&!r;stop.Enabled=busy?false:r;mode.Enabled=!busy&&!r;code.Enabled=!busy&&!r;status.Text=r?"隧道已开启。切换模式前请先断开。":"尚未连接。首次连接时将安装 WireGuard 驱动程序。";}
+void RefreshState(){bool r=Running();start.Enabled=!busy&&!r;stop.Enabled=!busy&&r;mode.Enabled=!busy&&!r;code.Enabled=!busy&&!r;status.Text=r?"隧道已开启。切换模式前请先断开。":"尚未连接。首次连接时将安装 WireGuard 驱动程序。";}
 /// <summary>
 /// Exit code 3010 counts as success because msiexec returns it when a restart is pending.
 /// </summary>
